@@ -42,7 +42,9 @@ namespace Sellano.Common
     public class FatalException : Exception
     {
         public FatalException(string message) : base(message) { }
-        public FatalException(string message, Exception innerException) : base(message, innerException) { }
+        // The message carries the cause's, so a caller that shows or matches it sees why.
+        public FatalException(string message, Exception innerException)
+            : base(innerException == null ? message : message + ": " + innerException.Message, innerException) { }
     }
 
     public static class XmlSerializerUtil
