@@ -48,6 +48,12 @@ namespace Sellano.vMonitor
                     // Stop takes effect within about one second, when this sleep ends and the flag
                     // is checked again.
                     Thread.Sleep(1000);
+
+                    if (DateTime.Now >= _nextConfigCheckTime)
+                    {
+                        _vmon.CheckConfig();
+                        _nextConfigCheckTime = DateTime.Now.AddSeconds(ConfigCheckCycle);
+                    }
                 }
 
                 Logger.Info("Main job loop terminated");

@@ -59,7 +59,7 @@ namespace Sellano.vMonitor {
             if (timeout > 0) _webService.Timeout = timeout;
 
             try {
-                var client = CreateClient(_r2Config);
+                var client = ServiceWrapper.CreateClient(_r2Config);
                 var cipher = CipherFactory.Create("SimpleCipher", username);
                 var encyptedPassword = cipher.Encrypt(password);
 

@@ -94,7 +94,7 @@ namespace Sellano.vMonitor
             }
         }
 
-        private static ClientInfo CreateClient(R2Config config)
+        internal static ClientInfo CreateClient(R2Config config)
         {
             var version = Assembly.GetAssembly(typeof(ServiceWrapper)).GetName().Version;
             string versionStr = string.Format("{0}.{1}.{2}.{3}", version.Major, version.Minor, version.Build, version.Revision);
@@ -227,7 +227,7 @@ namespace Sellano.vMonitor
             }
             catch (Exception ex)
             {
-                if (ex.Message.Contains("_session expired"))
+                if (ex.Message.Contains("session expired"))
                 {
                     Login();
                     action.Invoke();
@@ -248,7 +248,7 @@ namespace Sellano.vMonitor
             }
             catch (Exception ex)
             {
-                if (ex.Message.Contains("_session expired"))
+                if (ex.Message.Contains("session expired"))
                 {
                     Login();
                     return action.Invoke();

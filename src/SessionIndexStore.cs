@@ -52,10 +52,10 @@ namespace Sellano.vMonitor {
                         }
 
                         File.Delete(fileName);
-                        Logger.Debug("offline session#{0} data pushed. {1}", id, LogHelper.LogLine());
+                        logger.Debug("offline session#{0} data pushed. {1}", id, LogHelper.LogLine());
                     } catch (Exception ex) {
                         if (force) {
-                            Logger.Error(ex, "session data promotion failure; continue regardless.");
+                            logger.Error(ex, "session data promotion failure; continue regardless.");
                         } else {
                             throw;
                         }
