@@ -207,6 +207,7 @@ namespace Sellano.vMonitor
             }
             _reportingManager.SendStatus();
             _reportingManager.StopReporting();
+            AsyncLogger.Instance.Flush();
             ServiceWrapper.Instance.Dispose();
         }
     }
