@@ -21,10 +21,10 @@ namespace Sellano.vMonitor
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
         private static MonitorManager _instance;
 
-        private readonly Dictionary<long, Monitor> _monitors = new Dictionary<long, Monitor>();
+        internal readonly Dictionary<long, Monitor> _monitors = new Dictionary<long, Monitor>();
         private readonly Dictionary<long, Endpoint> _endpoints = new Dictionary<long, Endpoint>();
-        private ReportingManager _reportingManager;
-        private MonitorHistory _history;
+        internal ReportingManager _reportingManager;
+        internal MonitorHistory _history;
         private Timer _reportingTimer;
 
         private int _minInterval;
