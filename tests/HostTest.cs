@@ -56,6 +56,8 @@ namespace Sellano.vMonitor.Tests
             if (_manager != null) _manager.Dispose();
             _standIns.Kill();
             _standIns.WaitForExit();
+            // the next test's stand-in is a new server: drop the kept-alive HTTPS connections to this one
+            ServicePointManager.FindServicePoint(new Uri("https://localhost:17778")).CloseConnectionGroup("");
         }
 
         private static string FindRoot(string dir)
