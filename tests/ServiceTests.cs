@@ -1,5 +1,5 @@
 using System;
-using System.Data;
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
@@ -150,13 +150,13 @@ namespace Sellano.vMonitor.Tests
         {
             ServiceWrapper.Instance.Login();
             var reporting = new ReportingManager(0, 60000, false);
-            reporting.AddStatus(new System.Collections.Generic.Dictionary<long, object> { { 101, new EndpointSnapshotCQR(101, "InCall", "") } });
-            reporting.AddStatus(new System.Collections.Generic.Dictionary<long, object> { { 101, new EndpointSnapshotCQR(101, "LoadedAndIdle", "") } });
-            reporting.AddStatus(new System.Collections.Generic.Dictionary<long, object>
+            reporting.AddStatus(new Dictionary<long, object> { { 101, new EndpointSnapshotCQR(101, "InCall", "") } });
+            reporting.AddStatus(new Dictionary<long, object> { { 101, new EndpointSnapshotCQR(101, "LoadedAndIdle", "") } });
+            reporting.AddStatus(new Dictionary<long, object>
             {
                 { 101, new EndpointSnapshotAVS(101, "LoadedAndIdle", "") { audioStatus = new AudioInfo(), duplexConfiguration = "Full" } }
             });
-            reporting.AddStatus(new System.Collections.Generic.Dictionary<long, object> { { 101, new EndpointNonCallActivity(101) { headCount = 3 } } });
+            reporting.AddStatus(new Dictionary<long, object> { { 101, new EndpointNonCallActivity(101) { headCount = 3 } } });
 
             reporting.DoReporting();
             Assert.Empty(Reports("key"));
