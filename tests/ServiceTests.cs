@@ -31,6 +31,8 @@ namespace Sellano.vMonitor.Tests
                         find("textBoxServerUrl").Text = url;
                         find("textBoxUsername").Text = user;
                         find("textBoxPassword").Text = password;
+                        // The server log sink logs in again after a failed login; let it finish first.
+                        AsyncLogger.Instance.Flush();
                         ((Button)find("buttonTest")).PerformClick();
                         return find("labelStatus").Text;
                     };

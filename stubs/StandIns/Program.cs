@@ -19,11 +19,12 @@ builder.Logging.SetMinimumLevel(LogLevel.Warning);
 var certificate = MakeCertificate();
 builder.WebHost.ConfigureKestrel(k =>
 {
-    k.Listen(IPAddress.Loopback, controlPort);
     foreach (var port in endpoints.Keys) k.Listen(IPAddress.Loopback, port);
     k.Listen(IPAddress.Loopback, SolarWindsPort, o => o.UseHttps(certificate));
     // "localhost" may resolve to ::1 first.
     if (CanBindIPv6Loopback()) k.Listen(IPAddress.IPv6Loopback, SolarWindsPort, o => o.UseHttps(certificate));
+    // Bound last: once the control server answers, every other port listens too.
+    k.Listen(IPAddress.Loopback, controlPort);
 });
 var app = builder.Build();
 app.Run(ctx =>
