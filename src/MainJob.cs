@@ -38,9 +38,9 @@ namespace Sellano.vMonitor
                 // Clears the server logging context before the manager starts.
                 ServerLoggingTarget.CurrentContext = null;
 
+                _looping = true;
                 _vmon = MonitorManager.Instance; // call from this thread to initialize singleton instance
                 _vmon.Init();
-                _looping = true;
                 _nextConfigCheckTime = DateTime.Now.AddSeconds(ConfigCheckCycle);
                 
                 while (_looping)

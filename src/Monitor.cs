@@ -570,6 +570,7 @@ namespace Sellano.vMonitor
             catch (Exception ex)
             {
                 logger.Error(ex, "Exception in MonitorThread() {0}", EndpointID);
+                throw;
             }
             finally
             {
@@ -656,23 +657,32 @@ namespace Sellano.vMonitor
         void ExecuteDataMonitor()
         {
             logger.Trace("{0} started.", LogHelper.LogMethod());
-            if (this.bDataRequestPending == true)
+            lock (_dataRequestLock)
             {
-                logger.Warn("ExecuteDataMonitor:  warning data request still pending");
-                return;
-            }
-
-            _lastCommandActivityTime = DateTime.Now;
-            this.bDataRequestPending = true;          
-            D3CodecDriver d3Driver = (D3CodecDriver)_monitorInterface.Parent;
-            foreach (XstCommandChannelProtocol protocol in d3Driver.DriverDefinition.CommandChannel.Select(ch => ch.protocol))
-            {
-                if (d3Driver.commandChannel.ContainsKey(protocol))
+                if (this.bDataRequestPending == true)
                 {
-                    ExecuteDataMonitorForSingleConnection(d3Driver.commandChannel[protocol]);
+                    logger.Warn("ExecuteDataMonitor:  warning data request still pending");
+                    return;
+                }
+
+                _lastCommandActivityTime = DateTime.Now;
+                this.bDataRequestPending = true;
+            }
+            try
+            {
+                D3CodecDriver d3Driver = (D3CodecDriver)_monitorInterface.Parent;
+                foreach (XstCommandChannelProtocol protocol in d3Driver.DriverDefinition.CommandChannel.Select(ch => ch.protocol))
+                {
+                    if (d3Driver.commandChannel.ContainsKey(protocol))
+                    {
+                        ExecuteDataMonitorForSingleConnection(d3Driver.commandChannel[protocol]);
+                    }
                 }
             }
-            this.bDataRequestPending = false;
+            finally
+            {
+                this.bDataRequestPending = false;
+            }
         }
 
         private void ExecuteDataMonitorForSingleConnection(ID3CommandChannel commandChannel)
@@ -915,6 +925,10 @@ namespace Sellano.vMonitor
       
             logger.Error(exception, "Monitor task exited with error.");        
             monitorState = MonitorState.ConnectionLost;
+            if (OnMonitorStateChange != null)
+            {
+                OnMonitorStateChange(this);
+            }
         }
 
         public EndpointSnapshotCQR RequestData(ID3CommandChannel commandChannel)

@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using NLog;
+using Sellano.Codec;
 using Sellano.Common;
 using Xunit;
 
@@ -31,6 +33,20 @@ namespace Sellano.vMonitor.Tests
         }
 
         [Fact]
+        public void StopWhileStartingEndsTheJob()
+        {
+            var job = new MainJob();
+            var thread = new Thread(job.Start) { IsBackground = true };
+            lock (MonitorManager.Instance._monitors) // holds Init before its first monitor
+            {
+                thread.Start();
+                WaitFor(() => Received()["logins"].Any());
+                job.Stop();
+            }
+            Assert.True(thread.Join(30000));
+        }
+
+        [Fact]
         public void DialledCallIsReportedWithItsChannelsAndHangUpEndsIt()
         {
             StartMonitors();
@@ -48,6 +64,24 @@ namespace Sellano.vMonitor.Tests
 
             Operate(101, "hangup");
             WaitFor(() => (int)LastReport("key", 101)["numCalls"] == 0 && (string)LastReport("key", 101)["status"] == "LoadedAndIdle");
+        }
+
+        [Fact]
+        public void CallDataIsReportedAgainAfterAReportFailed()
+        {
+            var monitor = new Monitor(1000, 5000, 5000, Drivers);
+            int reports = 0;
+            monitor.OnMonitorData += data =>
+            {
+                if (((Dictionary<long, object>)data)[101] is EndpointSnapshotCQR && Interlocked.Increment(ref reports) == 1)
+                    throw new InvalidOperationException("report failed");
+            };
+            monitor.LoadDriverAsync(101, new CodecInfo { Name = "Board Room", Address = "127.0.0.1:18101", UserName = "admin", Password = "secret", driverID = "RoomKit" });
+            WaitFor(() => reports == 1);
+
+            monitor.StopMonitoring(false);
+            Assert.Equal(2, reports);
+            monitor.Dispose();
         }
 
         [Fact]
@@ -102,6 +136,18 @@ namespace Sellano.vMonitor.Tests
             Operate(102, "online");
             WaitForState(102, MonitorState.Monitoring);
             Assert.Equal("LoadedAndIdle", MonitorOf(102).endpointStatus.ToString());
+        }
+
+        [Fact]
+        public void FailedMonitorThreadIsReportedAsALostConnection()
+        {
+            MonitorManager manager = StartMonitors();
+            WaitForState(101, MonitorState.Monitoring);
+            Monitor monitor = MonitorOf(101);
+            monitor.OnMonitorData += data => { if (data == monitor._ncaReport) throw new InvalidOperationException("report failed"); };
+
+            WaitFor(() => manager._history.FindHistory(101).NumDisconnections == 1);
+            Assert.Equal(MonitorState.ConnectionLost, monitor.monitorState);
         }
 
         [Fact]
