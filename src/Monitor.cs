@@ -697,12 +697,14 @@ namespace Sellano.vMonitor
                 {
                     report = GetNewReport();
                     _numCallDetailRequestsMade = 0;
+                    _dataErrorCount = 0;
                 }
 
             }
             else
             {
                 _numCallDetailRequestsMade = 0;   
+                _dataErrorCount = 0;
             }
             //only send a new report if the call info counter changed or we are initiailizing this monitor for the first time
             if (OnMonitorData != null)
@@ -981,7 +983,7 @@ namespace Sellano.vMonitor
                     call.RemoteAddress = cte.RemoteNumberStr;
                     call.CallType = cte.CallType;
                     call.Presentation = _presentationStatus.ToString();
-                    if (call.TxVideo.PacketLossRate != 0 && call.TxVideo.PacketLossRate != 0 && call.TxVideo.PacketsSent != 0)
+                    if (call.TxVideo.PacketsLost > 0 && call.TxVideo.PacketsSent > 0)
                     {
                         call.TxVideo.PacketLossRate = (double)call.TxVideo.PacketsLost / (double)call.TxVideo.PacketsSent;
                     }
@@ -1075,7 +1077,7 @@ namespace Sellano.vMonitor
                 case "QCIF":
                     channel.Resolution = "176×144";
                     break;
-                case "SCIF\t":
+                case "SCIF":
                     channel.Resolution = "256x192";
                     break;
                 case "SIF":
@@ -1314,9 +1316,12 @@ namespace Sellano.vMonitor
                         stats.StartTime = call.StartTime;
                     }
 
-                    if (_callDataRequests.ContainsKey(stats.CallID) == false)
+                    lock (this)
                     {
-                        _callDataRequests.Add(stats.CallID, new Tuple<long, long>(0, 0));
+                        if (_callDataRequests.ContainsKey(stats.CallID) == false)
+                        {
+                            _callDataRequests.Add(stats.CallID, new Tuple<long, long>(0, 0));
+                        }
                     }
                     OnSaveCallHistory(this, CreateRecentCallEntry(stats));
                 }
@@ -1329,22 +1334,25 @@ namespace Sellano.vMonitor
                 _monitorInterface.Clear(entry.CallID);
 
                 //report on what this entry's performance was
-                if (_callDataRequests.ContainsKey(entry.CallID) == true)
+                lock (this)
                 {
-                    Tuple<long, long> dataError = _callDataRequests[entry.CallID];
-
-                    //get the existing lists
-                    long errorCount = dataError.Item1;
-                    long requestCount = dataError.Item2;
-
-                    double arate = 0;
-                    if (requestCount != 0)
+                    if (_callDataRequests.ContainsKey(entry.CallID) == true)
                     {
-                        arate = ((double)errorCount / (double)requestCount);
+                        Tuple<long, long> dataError = _callDataRequests[entry.CallID];
+
+                        //get the existing lists
+                        long errorCount = dataError.Item1;
+                        long requestCount = dataError.Item2;
+
+                        double arate = 0;
+                        if (requestCount != 0)
+                        {
+                            arate = ((double)errorCount / (double)requestCount);
                         
+                        }
+                        logger.Info("callinfo: EndPoint: ({0})  - EndCall: {1} - error rate {2:0.0}", _epID, entry.CallID, (100.0 * arate));   
+                        _callDataRequests.Remove(entry.CallID);
                     }
-                    logger.Info("callinfo: EndPoint: ({0})  - EndCall: {1} - error rate {2:0.0}", _epID, entry.CallID, (100.0 * arate));   
-                    _callDataRequests.Remove(entry.CallID);
                 }
             }
 
@@ -1595,6 +1603,8 @@ private bool isMicrophoneMuted = false;
             //aggregate the latest driver version from all ancestors
             XstCodec targetDriver = driverFactory.FindDriver(codecId, driverId);
             logger.Trace("targetDriver: (empty - {0})", targetDriver == null);
+            if (targetDriver == null)
+                return true;
             
             List<string> masterHierarchy = new List<string>();
                         
@@ -1605,6 +1615,8 @@ private bool isMicrophoneMuted = false;
             {
                 codec = driverFactory.FindDriver(codecId, codec.baseId);
                 logger.Trace("codec: (empty - {0})", codec == null);
+                if (codec == null)
+                    return true;
                 
                 masterHierarchy.Add(codec.id);
             }

@@ -62,7 +62,7 @@ namespace Sellano.vMonitor
         public void RemoveMonitor(long endpointID)
         {
             logger.Trace("{0} started. Parameters: endpointID: ({1})", LogHelper.LogMethod("RemoveMonitor"), endpointID);
-            MonitorHistoryEntry found = FindHistory((int)endpointID);
+            MonitorHistoryEntry found = FindHistory(endpointID);
             if (found != null)
             {
                 montiorList.Remove(found);
@@ -151,13 +151,12 @@ namespace Sellano.vMonitor
 
             TimeSpan timeSpan = DateTime.Now.Subtract(_startTime);
 
-            // Hours are truncated to a whole number, and the division is integer division. For
-            // example, 3 disconnections in 40 minutes gives 0 whole hours, so the raw count 3 is
-            // returned. 5 disconnections over 2 hours 59 minutes gives 5 / 2 = 2, returned as 2.0.
+            // Under one whole hour the raw count is returned. For example, 3 disconnections in 40
+            // minutes gives 3. 5 disconnections over 2 hours 30 minutes gives 5 / 2.5 = 2.0.
             if ((int)timeSpan.TotalHours == 0)
                 return NumDisconnections;
             else
-                return NumDisconnections / (int)timeSpan.TotalHours;
+                return NumDisconnections / timeSpan.TotalHours;
         }
 
         /// <summary>
@@ -182,18 +181,16 @@ namespace Sellano.vMonitor
         public void SaveCallEntry(RecentCallEntry callEntry)
         {
             logger.Trace("{0} started. Parameters: callEntry: (empty - {1})", LogHelper.LogMethod("SaveCallEntry"), callEntry == null);
-            // Trimming runs before the add or replace. A list of 20 grows to 21, and a list of 21
-            // drops its oldest entry and returns to 21, so the log holds at most 21 calls. The
-            // trim also runs when the incoming call only replaces an existing one.
-            if (callLog.Calls.Count > 20)
-                callLog.Calls.RemoveAt(0);
-
-            // A null callEntry throws a NullReferenceException here, after the trim has already
-            // happened.
+            // A null callEntry throws a NullReferenceException here, before the log is changed.
             RecentCallEntry found = callLog.FindCallEntry(callEntry.CallId);
             
             if (found == null)
             {
+                // Trimming runs only before an add. A list of 20 grows to 21, and a list of 21
+                // drops its oldest entry and returns to 21, so the log holds at most 21 calls.
+                if (callLog.Calls.Count > 20)
+                    callLog.Calls.RemoveAt(0);
+
                 callLog.Calls.Add(callEntry);
             }
             else

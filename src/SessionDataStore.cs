@@ -33,12 +33,11 @@ namespace Sellano.vMonitor {
 
         public void SaveCallEvent(CallEvent callEvent) {
             logger.Trace("{0} started. Parameters: callEvent: (empty - {1})", LogHelper.LogMethod(), callEvent == null);
-            var xml = XmlSerializerUtil.Serialize(callEvent);
-            
             if (callEvent.id == 0) {
                 // the id is not valid either existed in db or not, change id in local store to make it different from id in txt db.
                 callEvent.id = -(_callEventTable.Rows.Count + 1);
             }
+            var xml = XmlSerializerUtil.Serialize(callEvent);
 
             var rows = _callEventTable.Select("ID=" + callEvent.id);
             if (rows.Count() == 0) {

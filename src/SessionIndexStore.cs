@@ -47,8 +47,11 @@ namespace Sellano.vMonitor {
                             store.Promote(currentSession);
                         } else {
                             newSession.Login();
-                            store.Promote(newSession);
-                            newSession.Logout();
+                            try {
+                                store.Promote(newSession);
+                            } finally {
+                                newSession.Logout();
+                            }
                         }
 
                         File.Delete(fileName);

@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
 using System;
@@ -36,7 +37,7 @@ namespace Sellano.vMonitor
 
       try
       {
-        string jsonObj = string.Format(@"{{ ""query"":""{0}"" }}", query);
+        string jsonObj = string.Format(@"{{ ""query"":{0} }}", JsonConvert.ToString(query));
 
         _httpInterface.ContentType = "application/json";
         string resultJSON = _httpInterface.Post(_queryUrl, jsonObj, null);

@@ -45,7 +45,7 @@ namespace Sellano.vMonitor.Tests
 
             entry.SaveCallEntry(new RecentCallEntry { CallId = 10, Number = "again" });
             Assert.Equal("again", entry.callLog.Calls[entry.callLog.FindCallEntryIndex(10)].Number);
-            Assert.Equal(20, entry.callLog.Calls.Count);
+            Assert.Equal(21, entry.callLog.Calls.Count);
 
             entry.ClearCallLog();
             Assert.Empty(entry.callLog.Calls);
