@@ -53,7 +53,14 @@ namespace Sellano.vMonitor.Tests
 
         public void Dispose()
         {
-            if (_manager != null) _manager.Dispose();
+            if (_manager != null)
+            {
+                _manager.Dispose();
+                // A monitor's start goes on for 2 s after it began and may log then. This test's stand-in takes that,
+                // so the server log sink does not log in again while the next test logs in.
+                Thread.Sleep(2500);
+            }
+            AsyncLogger.Instance.Flush();
             _standIns.Kill();
             _standIns.WaitForExit();
             // the next test's stand-in is a new server: drop the kept-alive HTTPS connections to this one

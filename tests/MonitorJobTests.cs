@@ -35,6 +35,9 @@ namespace Sellano.vMonitor.Tests
         [Fact]
         public void StopWhileStartingEndsTheJob()
         {
+            // only failing loads: a driver loaded after the stop would go on polling in the later tests
+            Admin("monitored?id=101&on=false");
+            Admin("monitored?id=102&on=false");
             var job = new MainJob();
             var thread = new Thread(job.Start) { IsBackground = true };
             lock (MonitorManager.Instance._monitors) // holds Init before its first monitor
