@@ -16,7 +16,7 @@ namespace Sellano.vMonitor
     internal class Monitor : IDisposable
     {
         private const int PingInterval = 20000;
-        private const int CallDataRetrivalAttempts = 5;
+        private const int CallDataRetrievalAttempts = 5;
 
         public event GenericCallback<object> OnMonitorStateChange;
         public event GenericCallback<object> OnMonitorData;
@@ -805,7 +805,7 @@ namespace Sellano.vMonitor
                                     _dataErrorCount++;
 
                                     //signal an endpoint status refresh if the failure threshold is reached
-                                    if( errorCount >= CallDataRetrivalAttempts ) {
+                                    if( errorCount >= CallDataRetrievalAttempts ) {
 
                                         bool? doesCallExist = _monitorInterface.IsCallExist(callStatsEntry.CallID);
                                         //5a. Solution: check to see if the call still exists, even if we have a 
@@ -858,7 +858,7 @@ namespace Sellano.vMonitor
                                 }
                                 if (isReconnectionNeeded == true)
                                 {
-                                    logger.Warn("Failed to get call status within {0} attempts, forcing refresh of endpoint state...", CallDataRetrivalAttempts);
+                                    logger.Warn("Failed to get call status within {0} attempts, forcing refresh of endpoint state...", CallDataRetrievalAttempts);
                                 }
                                 _lastForceFeedbackTime = System.DateTime.Now;
 
@@ -1344,13 +1344,13 @@ namespace Sellano.vMonitor
                         long errorCount = dataError.Item1;
                         long requestCount = dataError.Item2;
 
-                        double arate = 0;
+                        double errorRate = 0;
                         if (requestCount != 0)
                         {
-                            arate = ((double)errorCount / (double)requestCount);
+                            errorRate = ((double)errorCount / (double)requestCount);
                         
                         }
-                        logger.Info("callinfo: EndPoint: ({0})  - EndCall: {1} - error rate {2:0.0}", _epID, entry.CallID, (100.0 * arate));   
+                        logger.Info("callinfo: EndPoint: ({0})  - EndCall: {1} - error rate {2:0.0}", _epID, entry.CallID, (100.0 * errorRate));   
                         _callDataRequests.Remove(entry.CallID);
                     }
                 }

@@ -25,7 +25,7 @@ namespace Sellano.vMonitor
         /// time, not this value.
         /// </summary>
         public DateTime monitorStartTime;
-        internal List<MonitorHistoryEntry> montiorList = new List<MonitorHistoryEntry>();
+        internal List<MonitorHistoryEntry> monitorList = new List<MonitorHistoryEntry>();
 
         /// <summary>
         /// cotr
@@ -50,13 +50,13 @@ namespace Sellano.vMonitor
             if (ret == null)
             {
                 ret = new MonitorHistoryEntry(endpointID, DateTime.Now);
-                montiorList.Add(ret);
+                monitorList.Add(ret);
             }
             return ret;
         }
 
         /// <summary>
-        /// Remov(x) entry
+        /// Remove entry
         /// </summary>
         /// <param name="endpointID"></param>
         public void RemoveMonitor(long endpointID)
@@ -65,7 +65,7 @@ namespace Sellano.vMonitor
             MonitorHistoryEntry found = FindHistory(endpointID);
             if (found != null)
             {
-                montiorList.Remove(found);
+                monitorList.Remove(found);
             }
         }
 
@@ -78,7 +78,7 @@ namespace Sellano.vMonitor
         {
             logger.Trace("{0} started. Parameters: endpointId: ({1})", LogHelper.LogMethod("FindHistory"), endpointId);
             // Returns the first match, or null when the list is empty or the ID is absent.
-            foreach (MonitorHistoryEntry entry in montiorList)
+            foreach (MonitorHistoryEntry entry in monitorList)
             {
                 if (entry.EndpointId == endpointId)
                     return entry;
@@ -108,7 +108,7 @@ namespace Sellano.vMonitor
         public void Clear()
         {
             logger.Trace("{0} started.", LogHelper.LogMethod("Clear"));
-            montiorList.Clear();
+            monitorList.Clear();
         }
     }
 

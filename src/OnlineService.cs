@@ -61,9 +61,9 @@ namespace Sellano.vMonitor {
             try {
                 var client = ServiceWrapper.CreateClient(_r2Config);
                 var cipher = CipherFactory.Create("SimpleCipher", username);
-                var encyptedPassword = cipher.Encrypt(password);
+                var encryptedPassword = cipher.Encrypt(password);
 
-                Session = WebService.login(username, encyptedPassword, client);
+                Session = WebService.login(username, encryptedPassword, client);
                 Session.sessionId = cipher.Decrypt(SessionId);
 
                 GetConfig();
@@ -204,8 +204,8 @@ namespace Sellano.vMonitor {
             try {
                 action.Invoke();
             } catch (Exception ex) {
-                if (ex.Message.Contains("_session expired")) {
-                    logger.Error(ex, "_session expired.");
+                if (ex.Message.Contains("session expired")) {
+                    logger.Error(ex, "session expired.");
                     Login();
                     action.Invoke(); // retry once again
                 } else {
@@ -218,8 +218,8 @@ namespace Sellano.vMonitor {
             try {
                 return action.Invoke();
             } catch (Exception ex) {
-                if (ex.Message.Contains("_session expired")) {
-                    logger.Error(ex, "_session expired.");
+                if (ex.Message.Contains("session expired")) {
+                    logger.Error(ex, "session expired.");
                     Login();
                     return action.Invoke(); // retry once again
                 } else {

@@ -153,7 +153,7 @@ namespace Sellano.vMonitor
                 //Send monitor data
                 if (_incomingQue.Count > 0)
                 {
-                    List<object> arqList = new List<object>();
+                    List<object> cqrList = new List<object>();
                     List<object> avList = new List<object>();
                     List<object> ncaList = new List<object>();
                     List<object> cfgList = new List<object>();
@@ -166,7 +166,7 @@ namespace Sellano.vMonitor
                         {
                             if (item is EndpointSnapshotCQR)
                             {
-                                arqList.Add(item);
+                                cqrList.Add(item);
                             }
                             else if (item is EndpointSnapshotAVS)
                             {
@@ -185,7 +185,7 @@ namespace Sellano.vMonitor
                         // if we are not instrumented for beta features, we remove them from the log entries
                         if (!_betaEnabled)
                         {
-                            this.removeBetaFields(arqList);
+                            this.removeBetaFields(cqrList);
                             this.removeBetaFields(avList);
                             this.removeBetaFields(ncaList);
                         }
@@ -208,9 +208,9 @@ namespace Sellano.vMonitor
 
                     try
                     {
-                        if (arqList.Count > 0)
+                        if (cqrList.Count > 0)
                         {
-                            var cqrEntry = CreateLogEntry(arqList, "key", "RT.JSON");
+                            var cqrEntry = CreateLogEntry(cqrList, "key", "RT.JSON");
                             _service.WriteLog(new[] { cqrEntry });
                         }
                         if (avList.Count > 0)
