@@ -43,7 +43,7 @@ namespace Sellano.vMonitor
                 if (_numCallDetailRequestsMade == 0)
                     return 0;
 
-                double rate = (double)((double)_dataErrorCount / (double)_numCallDetailRequestsMade);
+                double rate = (double)_dataErrorCount / _numCallDetailRequestsMade;
                 return 100.0 * rate;
             }
         }
@@ -985,7 +985,7 @@ namespace Sellano.vMonitor
                     call.Presentation = _presentationStatus.ToString();
                     if (call.TxVideo.PacketsLost > 0 && call.TxVideo.PacketsSent > 0)
                     {
-                        call.TxVideo.PacketLossRate = (double)call.TxVideo.PacketsLost / (double)call.TxVideo.PacketsSent;
+                        call.TxVideo.PacketLossRate = (double)call.TxVideo.PacketsLost / call.TxVideo.PacketsSent;
                     }
                     else
                     {
@@ -1008,7 +1008,7 @@ namespace Sellano.vMonitor
         {
             logger.Trace("{0} started. Parameters: callIndex: ({1}), callId: ({2})", LogHelper.LogMethod(), callIndex, callId);
 
-            CallStatsEntry callStatsEntry = FindCall(Convert.ToInt32(callId));
+            CallStatsEntry callStatsEntry = FindCall(callId);
             if( callStatsEntry == null ) {
                 return null;
             }
@@ -1347,7 +1347,7 @@ namespace Sellano.vMonitor
                         double errorRate = 0;
                         if (requestCount != 0)
                         {
-                            errorRate = ((double)errorCount / (double)requestCount);
+                            errorRate = (double)errorCount / requestCount;
                         
                         }
                         logger.Info("callinfo: EndPoint: ({0})  - EndCall: {1} - error rate {2:0.0}", _epID, entry.CallID, (100.0 * errorRate));   
@@ -1650,9 +1650,7 @@ private bool isMicrophoneMuted = false;
             logger.Trace("{0} started.", LogHelper.LogMethod());
             D3CodecDriver d3Driver = (D3CodecDriver)this.d3Driver;
                         
-            string hash = d3Driver.DriverDefinition.CreateHashCode();
-            
-            return hash;
+            return d3Driver.DriverDefinition.CreateHashCode();
         }
 
        

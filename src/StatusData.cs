@@ -20,8 +20,7 @@ namespace Sellano.vMonitor
 			}
 			get
 			{
-				int ret = this._maxNumCalls;
-				return ret;
+				return this._maxNumCalls;
 			}
 		}
 
@@ -33,8 +32,7 @@ namespace Sellano.vMonitor
 			}
 			get
 			{
-				int ret = this._numConnectedCalls;
-				return ret;
+				return this._numConnectedCalls;
 			}
 		}
 		public int NumAlerting
@@ -45,8 +43,7 @@ namespace Sellano.vMonitor
 			}
 			get
 			{
-				int ret = this._numAlerting;
-				return ret;
+				return this._numAlerting;
 			}
 		}
 		public int NumIncoming
@@ -57,8 +54,7 @@ namespace Sellano.vMonitor
 			}
 			get
 			{
-				int ret = this._numIncoming;
-				return ret;
+				return this._numIncoming;
 			}
 		}
 		public ArrayList CallStatusInfo
@@ -66,8 +62,7 @@ namespace Sellano.vMonitor
 			
 			get
 			{
-				ArrayList ret = this._callStatusInfo;
-				return ret;
+				return this._callStatusInfo;
 			}
 		}
 		public StatusData()
