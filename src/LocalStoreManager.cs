@@ -82,7 +82,7 @@ namespace Sellano.vMonitor {
             Logout();
 
             // check if login username matches stored username
-            var savedUsername = CacheStore.Get("Username");
+            var savedUsername = CacheStore.Get(AppConstant.CacheKey_User);
             if (username != savedUsername) {
                 throw new FatalException("Cannot login with " + username);
             }

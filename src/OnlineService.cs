@@ -55,7 +55,7 @@ namespace Sellano.vMonitor {
 
             _webService = new VControlService();
             _webService.CookieContainer = new CookieContainer();
-            _webService.Url = _r2Config.ServerUrl.TrimEnd(new[] { '/' }) + "/vdp/services/vControlService?wsdl";
+            _webService.Url = _r2Config.ServerUrl.TrimEnd(new[] { '/' }) + AppConstant.ServicePath;
             if (timeout > 0) _webService.Timeout = timeout;
 
             try {
@@ -68,9 +68,9 @@ namespace Sellano.vMonitor {
 
                 GetConfig();
 
-                LocalStoreManager.Instance.CacheStore.Save("Username", username);
-                LocalStoreManager.Instance.CacheStore.Save("SessionInfo", XmlSerializerUtil.Serialize(Session));
-                LocalStoreManager.Instance.CacheStore.Save("SessionId", SessionId);
+                LocalStoreManager.Instance.CacheStore.Save(AppConstant.CacheKey_User, username);
+                LocalStoreManager.Instance.CacheStore.Save(AppConstant.CacheKey_SessionInfo, XmlSerializerUtil.Serialize(Session));
+                LocalStoreManager.Instance.CacheStore.Save(AppConstant.CacheKey_SessionId, SessionId);
             } catch (Exception ex) {
                 logger.Fatal(ex, "Login failed");
                 throw new FatalException("Login failed", ex);
@@ -84,7 +84,7 @@ namespace Sellano.vMonitor {
             return new ClientInfo {
                 platform = Platform.Windows,
                 platformSpecified = true,
-                appType = "vEndpointMonitor",
+                appType = AppConstant.AppName,
                 macAddress = config.MacAddress,
                 computerName = Environment.MachineName,
                 version = versionString
@@ -125,7 +125,7 @@ namespace Sellano.vMonitor {
             var result = WebService.getAppConfig(SessionId);
 
             var xml = XmlSerializerUtil.Serialize(result);
-            LocalStoreManager.Instance.CacheStore.Save("Config", xml);
+            LocalStoreManager.Instance.CacheStore.Save(AppConstant.CacheKey_Config, xml);
 
             return result;
         }
@@ -140,7 +140,7 @@ namespace Sellano.vMonitor {
             var result = WebService.getEndpointList(SessionId);
 
             var xml = XmlSerializerUtil.Serialize(result);
-            LocalStoreManager.Instance.CacheStore.Save("EndpointList", xml);
+            LocalStoreManager.Instance.CacheStore.Save(AppConstant.CacheKey_EndpointList, xml);
 
             return result;
         }
@@ -162,8 +162,8 @@ namespace Sellano.vMonitor {
             logger.Trace("{0} started. Parameters: key: ({1}), since: ({2}), sinceSpecified: ({3})", LogHelper.LogMethod(), key, since, sinceSpecified);
             var result = WebService.fetchDataSet(SessionId, key, since, sinceSpecified);
 
-            logger.Trace("{0} started. Parameters: CacheKey_DataSet: ({0}), result: ({1})", "DataSet:" + key, result);
-            LocalStoreManager.Instance.CacheStore.Save("DataSet:" + key, result);
+            logger.Trace("{0} started. Parameters: CacheKey_DataSet: ({0}), result: ({1})", AppConstant.CacheKey_DataSet + key, result);
+            LocalStoreManager.Instance.CacheStore.Save(AppConstant.CacheKey_DataSet + key, result);
 
             return result;
         }

@@ -80,10 +80,10 @@ namespace Sellano.vMonitor
 
                 FetchConfig();
 
-                string logLevel = GetConfigValue("vcr.logging.level", "Info");
+                string logLevel = GetConfigValue(AppConstant.LogLevel_Config, "Info");
                 ServerLoggingTarget.SetLevel(logLevel);
 
-                string selectiveTracing = GetConfigValue("vcr.selective.tracing", "");
+                string selectiveTracing = GetConfigValue(AppConstant.SelectiveTracing, "");
                 if (!string.IsNullOrEmpty(selectiveTracing))
                     ServerLoggingTarget.SetSelectiveTracing(selectiveTracing);
             }
@@ -127,7 +127,7 @@ namespace Sellano.vMonitor
 
             foreach (var c in _configValues)
             {
-                if (c.key == "vcr.extra.config" && c.value != null)
+                if (c.key == AppConstant.ExtraConfig && c.value != null)
                 {
                     foreach (string s in c.value.Split(';'))
                     {
